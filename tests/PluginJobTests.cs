@@ -72,14 +72,15 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.Tests
         [Fact]
         public async Task Job2_Pay_TakesTheConfirmationOfThatPhoneAndSum()
         {
-            Confirm("T-OTHER-PHONE", "254700***111", 1500);
+            Confirm("T-OTHER-START", "254700***678", 1500);
+            Confirm("T-OTHER-END", "254712***111", 1500);
             Confirm("T-OTHER-SUM", "254712***678", 999);
             Confirm("T-MATCH", "254712***678", 1500);
 
             OnConsole(Phone, () => Pay(1500));
 
             var left = (await MPesaC2BApiClient.Instance.GetTransactions()).Select(t => t.TransID);
-            Assert.Equal(new[] { "T-OTHER-PHONE", "T-OTHER-SUM" }, left);
+            Assert.Equal(new[] { "T-OTHER-START", "T-OTHER-END", "T-OTHER-SUM" }, left);
         }
 
         [Fact]

@@ -63,12 +63,6 @@ namespace MPesaTypes.MPesaExpress.Payments
 
     public class StkCallback
     {
-        public string MerchantRequestID { get; set; }
-
         public string CheckoutRequestID { get; set; }
-
-        public int ResultCode { get; set; }
-
-        public string ResultDesc { get; set; }
     }
 }
