@@ -76,8 +76,10 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.Tests
             Confirm("T-OTHER-END", "254712***111", 1500);
             Confirm("T-OTHER-SUM", "254712***678", 999);
             Confirm("T-MATCH", "254712***678", 1500);
+            Confirm("T-SPLIT", "254712***678", 1000);
 
             OnConsole(Phone, () => Pay(1500));
+            OnConsole(Phone, () => Pay(1000, orderSum: 2500));
 
             var left = (await MPesaC2BApiClient.Instance.GetTransactions()).Select(t => t.TransID);
             Assert.Equal(new[] { "T-OTHER-START", "T-OTHER-END", "T-OTHER-SUM" }, left);
@@ -123,13 +125,13 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.Tests
             Assert.Empty(await client.ExpressGetResult(transaction));
         }
 
-        private static void Pay(decimal sum)
+        private static void Pay(decimal sum, decimal? orderSum = null)
         {
             if (operations.PaymentSystem == null)
             {
                 Program.StartPlugin();
             }
-            var order = new Order { ResultSum = sum };
+            var order = new Order { ResultSum = orderSum ?? sum };
             operations.PaymentSystem.Pay(sum, order, null, Guid.NewGuid(), null, null, operations, null, new ConsoleViewManager(), null);
         }
 

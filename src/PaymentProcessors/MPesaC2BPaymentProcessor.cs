@@ -135,7 +135,7 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.PaymentProcessors
                         var number = t.MSISDN.Split(new[] { '*' }, StringSplitOptions.RemoveEmptyEntries);
                         return phone.StartsWith(number.FirstOrDefault()) && 
                             phone.EndsWith(number.LastOrDefault()) && 
-                            (decimal)t.TransAmount == order.ResultSum;
+                            (decimal)t.TransAmount == sum;
                     })
                     .FirstOrDefault();
 
