@@ -8,14 +8,14 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.Extensions
 {
     internal static class DeserializeMPesa
     {
-        private const string SECSES_RESULT = "0";
+        private const string SUCCESS_RESULT = "0";
 
         internal static object TryDeserializePaymentResponse(this string json)
         {
             try
             {
                 var paymentResponse = JsonConvert.DeserializeObject<ExpressPaymentResponse>(json);
-                if (paymentResponse != null && paymentResponse.ResponseCode == SECSES_RESULT
+                if (paymentResponse != null && paymentResponse.ResponseCode == SUCCESS_RESULT
                     && paymentResponse.CheckoutRequestID != null && paymentResponse.MerchantRequestID != null)
                 {
                     return paymentResponse;

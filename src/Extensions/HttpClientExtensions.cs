@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Resto.Front.Api.MPesaPaymentPlugin.Extensions
 {
-    internal static class HttpClientExtentions
+    internal static class HttpClientExtensions
     {
         public static async Task<HttpResponseMessage> SendAsyncLog(
             this HttpClient client, HttpRequestMessage message)
