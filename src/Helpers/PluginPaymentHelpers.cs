@@ -25,7 +25,7 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.Helpers
                 TransactionType = TransactionType.CustomerPayBillOnline.ToString(),
                 Amount = (int)sum,
                 PartyA = phoneNumber,
-                PartyB = shortcode.ToString(),
+                PartyB = shortcode,
                 PhoneNumber = phoneNumber,
                 CallBackURL = string.Empty,
                 AccountReference = restaurant.CompanyName.SubStrMaxLength(),
