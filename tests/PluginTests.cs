@@ -18,30 +18,30 @@ using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
 
-[assembly: TestCaseOrderer("Resto.Front.Api.MPesaPaymentPlugin.Tests.ByNameOrderer", "Resto.Front.Api.MPesaPaymentPlugin.Tests")]
+[assembly: TestCaseOrderer("Resto.Front.Api.MPesaPaymentPlugin.Tests.StartFirstOrderer", "Resto.Front.Api.MPesaPaymentPlugin.Tests")]
 
 namespace Resto.Front.Api.MPesaPaymentPlugin.Tests
 {
     /// <summary>
-    /// Runs the jobs in their order: the processor is a singleton, kept once it has registered.
+    /// Runs the start first: the processor is a singleton, kept once it has registered.
     /// </summary>
-    public class ByNameOrderer : ITestCaseOrderer
+    public class StartFirstOrderer : ITestCaseOrderer
     {
         public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
-            => testCases.OrderBy(t => t.TestMethod.Method.Name);
+            => testCases.OrderBy(t => t.TestMethod.Method.Name != nameof(PluginTests.Start_RegistersOnlyWithTheRightToken));
     }
 
     /// <summary>
-    /// The jobs through the host example, against the middleware stand-in on port 5081.
+    /// The start, C2B payment and M-Pesa Express calls through the host example, against the middleware stand-in on port 5081.
     /// </summary>
-    public class PluginJobTests
+    public class PluginTests
     {
         private const string Phone = "+254712345678";
         private static readonly ConsoleOperations operations = new();
         private static readonly HttpClient mpesa = new() { BaseAddress = new Uri("http://localhost:5081/") };
         private static readonly MPesaC2BSettings settings = MPesaC2BSettings.Default;
 
-        static PluginJobTests()
+        static PluginTests()
         {
             settings.MiddlewareUrl = mpesa.BaseAddress.ToString();
             settings.RegisterUrlAttempts = 2;
@@ -54,7 +54,7 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.Tests
         }
 
         [Fact]
-        public void Job1_Start_RegistersOnlyWithTheRightToken()
+        public void Start_RegistersOnlyWithTheRightToken()
         {
             var secret = settings.ConsumerSecret;
             settings.ConsumerSecret = "wrong-secret";
@@ -70,7 +70,7 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.Tests
         }
 
         [Fact]
-        public async Task Job2_Pay_TakesTheConfirmationOfThatPhoneAndSum()
+        public async Task Pay_TakesTheConfirmationOfThatPhoneAndSum()
         {
             Confirm("T-OTHER-START", "254700***678", 1500);
             Confirm("T-OTHER-END", "254712***111", 1500);
@@ -86,7 +86,7 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.Tests
         }
 
         [Fact]
-        public void Job2_Pay_FailsWithoutPhoneOrWithoutConfirmation()
+        public void Pay_FailsWithoutPhoneOrWithoutConfirmation()
         {
             var cancelled = Assert.Throws<PaymentActionFailedException>(() => OnConsole("", () => Pay(1500)));
             Assert.Equal(Locales.PhoneNumberRequired, cancelled.Message);
@@ -96,7 +96,7 @@ namespace Resto.Front.Api.MPesaPaymentPlugin.Tests
         }
 
         [Fact]
-        public async Task Job3_Express_RequestResultProcessed()
+        public async Task Express_RequestResultProcessed()
         {
             var client = MPesaC2BApiClient.Instance;
             var payment = PluginPaymentHelpers.GetMPesaPayment(1500.75m, "254712345678");
